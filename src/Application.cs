@@ -72,6 +72,11 @@ public sealed class Application : IExternalApplication
             button.Image = LoadIcon(plugin.PluginDir, plugin.Manifest.SmallIcon);
             panel.AddItem(button);
         }
+        panel.AddItem(new PushButtonData(
+            name: "ReloadPlugins",
+            text: "Reload\nPlugins",
+            assemblyName: bootAssembly,
+            className: typeof(ReloadAllCommand).FullName!));
     }
 
     private static BitmapImage? LoadIcon(string pluginDir, string? iconFile)
