@@ -158,6 +158,9 @@ internal static class PluginRegistry
     private static readonly LoadedPlugin?[] _slots = new LoadedPlugin?[MaxSlots];
     private static readonly Dictionary<string, BridgeWindow> _openWindows = new();
     private static string _pluginsRoot = "";
+    // The plugin folder each ribbon button was made for, by slot. The buttons are made once, from
+    // the first scan, so a rescan puts each plugin back in the slot of its button.
+    private static string?[]? _buttonDirs;
 
     public static IReadOnlyList<LoadedPlugin?> Slots => _slots;
 
@@ -166,6 +169,7 @@ internal static class PluginRegistry
         // The plugins folder is a sibling of the folder that holds this DLL.
         _pluginsRoot = Path.GetFullPath(Path.Combine(bootstrapDir, "..", "plugins"));
         Discover();
+        _buttonDirs = _slots.Select(s => s?.PluginDir).ToArray();
     }
 
     private static void Discover()
@@ -175,8 +179,8 @@ internal static class PluginRegistry
         for (int i = 0; i < _slots.Length; i++) _slots[i] = null;
         if (!Directory.Exists(_pluginsRoot)) return;
         int idx = 0;
-        // Slot numbers follow the sorted directory order, counting only folders with a usable
-        // manifest. With folders a, b (no manifest) and c, a gets slot 0 and c gets slot 1.
+        // At startup slot numbers follow the sorted directory order, counting only folders with a
+        // usable manifest. With folders a, b (no manifest) and c, a gets slot 0 and c gets slot 1.
         foreach (var dir in Directory.EnumerateDirectories(_pluginsRoot).OrderBy(d => d))
         {
             // Only the first eight valid plugins get slots; any others are ignored without a
@@ -190,7 +194,9 @@ internal static class PluginRegistry
                 // A manifest without an Id, or one that fails to parse, is skipped and does not
                 // use up a slot.
                 if (manifest is null || string.IsNullOrEmpty(manifest.Id)) continue;
-                _slots[idx++] = new LoadedPlugin(manifest, dir);
+                // A plugin added since startup has no button, so a rescan leaves it out.
+                int slot = _buttonDirs is null ? idx++ : Array.IndexOf(_buttonDirs, dir);
+                if (slot >= 0) _slots[slot] = new LoadedPlugin(manifest, dir);
             }
             catch (Exception) { continue; }
         }
@@ -207,8 +213,8 @@ internal static class PluginRegistry
         LoadedPlugin? loaded = _slots[slot];
         if (loaded is null)
         {
-            // A button can outlive its plugin when a reload finds fewer plugins than there are
-            // buttons.
+            // A button can outlive its plugin when a reload no longer finds the plugin's folder or
+            // manifest.
             TaskDialog.Show("3dshouse", $"No plugin in slot {slot}. Try Reload Plugins.");
             return Result.Cancelled;
         }
