@@ -281,63 +281,63 @@ internal static class PluginRegistry
 /// <summary>
 /// In Manual mode Revit opens no transaction, so any document change has to start its own.
 /// </summary>
-[Autodesk.Revit.Attributes.Transaction(Autodesk.Revit.Attributes.TransactionMode.Manual)]
+[Transaction(TransactionMode.Manual)]
 public sealed class OpenSlot0Command : IExternalCommand
 {
     public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
         => PluginRegistry.OpenSlot(0, cd);
 }
 
-[Autodesk.Revit.Attributes.Transaction(Autodesk.Revit.Attributes.TransactionMode.Manual)]
+[Transaction(TransactionMode.Manual)]
 public sealed class OpenSlot1Command : IExternalCommand
 {
     public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
         => PluginRegistry.OpenSlot(1, cd);
 }
 
-[Autodesk.Revit.Attributes.Transaction(Autodesk.Revit.Attributes.TransactionMode.Manual)]
+[Transaction(TransactionMode.Manual)]
 public sealed class OpenSlot2Command : IExternalCommand
 {
     public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
         => PluginRegistry.OpenSlot(2, cd);
 }
 
-[Autodesk.Revit.Attributes.Transaction(Autodesk.Revit.Attributes.TransactionMode.Manual)]
+[Transaction(TransactionMode.Manual)]
 public sealed class OpenSlot3Command : IExternalCommand
 {
     public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
         => PluginRegistry.OpenSlot(3, cd);
 }
 
-[Autodesk.Revit.Attributes.Transaction(Autodesk.Revit.Attributes.TransactionMode.Manual)]
+[Transaction(TransactionMode.Manual)]
 public sealed class OpenSlot4Command : IExternalCommand
 {
     public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
         => PluginRegistry.OpenSlot(4, cd);
 }
 
-[Autodesk.Revit.Attributes.Transaction(Autodesk.Revit.Attributes.TransactionMode.Manual)]
+[Transaction(TransactionMode.Manual)]
 public sealed class OpenSlot5Command : IExternalCommand
 {
     public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
         => PluginRegistry.OpenSlot(5, cd);
 }
 
-[Autodesk.Revit.Attributes.Transaction(Autodesk.Revit.Attributes.TransactionMode.Manual)]
+[Transaction(TransactionMode.Manual)]
 public sealed class OpenSlot6Command : IExternalCommand
 {
     public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
         => PluginRegistry.OpenSlot(6, cd);
 }
 
-[Autodesk.Revit.Attributes.Transaction(Autodesk.Revit.Attributes.TransactionMode.Manual)]
+[Transaction(TransactionMode.Manual)]
 public sealed class OpenSlot7Command : IExternalCommand
 {
     public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
         => PluginRegistry.OpenSlot(7, cd);
 }
 
-[Autodesk.Revit.Attributes.Transaction(Autodesk.Revit.Attributes.TransactionMode.Manual)]
+[Transaction(TransactionMode.Manual)]
 public sealed class ReloadAllCommand : IExternalCommand
 {
     public Result Execute(ExternalCommandData cd, ref string message, ElementSet elements)
